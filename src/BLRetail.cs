@@ -80,7 +80,7 @@ namespace CALDEREN.TalraRix.BusinessLogic {
                     }
                     // The single vipcode value is tried both as a phone number and as a card
                     // number.
-                    var anyvip = new { phone_num = self.GetDbObject.GetString("vipcode"), vipcode = self.GetDbObject.GetString("vipcode") };
+                    var anyvip = new { mobtel = self.GetDbObject.GetString("vipcode"), vipcode = self.GetDbObject.GetString("vipcode") };
                     DbObject en_vip = doVip.GetExpVipUser(db, anyvip);
                     if (en_vip == null || en_vip.Count == 0) { cde.MessageInfo = "会员手机号码或VIP卡号不存在,请核查!"; return cde; }
                     if (string.IsNullOrEmpty(en_vip.GetString("id"))) { cde.MessageInfo = "会员手机号码或VIP卡号不存在,请核查!"; return cde; }

@@ -52,7 +52,7 @@ namespace CALDEREN.TalraRix.BusinessLogic
                 string vip_id = "";
                 // The same "vipcode" value is matched against both mobile number and card number,
                 // so either one identifies the member.
-                var VipCond = new { mobile = self.GetDbObject.GetValue("vipcode"), vipcode = self.GetDbObject.GetValue("vipcode") };
+                var VipCond = new { mobtel = self.GetDbObject.GetValue("vipcode"), vipcode = self.GetDbObject.GetValue("vipcode") };
                 DbObject dbVip = da.GetExpVipUser(db, VipCond);
                 if (dbVip == null || dbVip.Count == 0)
                 {
@@ -292,7 +292,7 @@ namespace CALDEREN.TalraRix.BusinessLogic
                 string vip_id = "";
                 // As with issuing, the value matches either the member's mobile number or card
                 // number.
-                var VipCond = new { mobile = self.GetDbObject.GetValue("vipcode"), vipcode = self.GetDbObject.GetValue("vipcode") };
+                var VipCond = new { mobtel = self.GetDbObject.GetValue("vipcode"), vipcode = self.GetDbObject.GetValue("vipcode") };
                 DbObject dbVip = da.GetExpVipUser(db, VipCond);
                 if (dbVip == null || dbVip.Count == 0)
                 {

@@ -68,7 +68,7 @@ namespace Cloud.Domain.BusinessLogic
 
         /// <summary>Adds the top-up (stored value and gift value) to the member.</summary>
         public void VipBalanceRecordSure(DbBase db, string id) =>
-            db.Execute("update vipuser set balance = balance + s.balance, waysums = waysums + s.waysums from vipbalancerecordsub s "
+            db.Execute("update vipuser set balance = vipuser.balance + s.balance, waysums = vipuser.waysums + s.waysums from vipbalancerecordsub s "
                 + "where s.formid = @id and vipuser.id = s.vipaccountid", new { id });
 
         /// <summary>Takes the stored value and gift value paid in the sale off the member.</summary>

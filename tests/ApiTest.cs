@@ -31,6 +31,11 @@ namespace Backend.Tests
 
         protected static CloudDataEntity Call(string api, object parameters) => ApiHost.Invoke(api, JsonConvert.SerializeObject(parameters));
 
+        protected static CloudDataEntity AddVip(string vipcode, string mobtel, string expvip_code = null)
+        {
+            return Call("velretec.vip.add.vipadd", new { vipname = "会员" + vipcode, vipcode, mobtel, viptypeid = "t1", depotid = "S01", employeeid = "E01", expvip_code });
+        }
+
         protected static JToken Data(CloudDataEntity result)
         {
             Assert.True(result.Success, result.MessageInfo);
