@@ -70,9 +70,5 @@ namespace Cloud.Public.BusinessLogic.enums
 namespace Cloud.DataService.BusinessLogic.interfaces
 {
     /// <summary>The request parameters that the platform hands to its business steps (self.Params).</summary>
-    public interface IParams
-    {
-        string UserId { get; }
-        string UserName { get; }
-    }
+    public interface IParams { }
 }
