@@ -1,6 +1,5 @@
 // Stand-in for the platform's DbBase (SQL Server): a SQLite database through Dapper. The file is
 // VELRETEC_DB (default backend.db); an empty database gets its tables from schema.sql.
-using System.Data;
 using System.Text.RegularExpressions;
 using Dapper;
 using Microsoft.Data.Sqlite;
