@@ -156,10 +156,10 @@ namespace CALDEREN.TalraRix.DataAccess
             return db.Update("u_msell", sum, new { id });
         }
 
-        /// <summary>The transfer notice; its shipping and receiving merchants as setmerchant_id and merchant_id.</summary>
+        /// <summary>The transfer notice; its shipping and receiving merchants as setmerchant_id and merchant_id, its business date as set_date.</summary>
         public DbObject GetMovePlan(DbBase db, string id)
         {
-            return db.QueryOne("select *, source_cid as setmerchant_id, target_cid as merchant_id from u_moveplan where id = @id", new { id });
+            return db.QueryOne("select *, source_cid as setmerchant_id, target_cid as merchant_id, date_biz as set_date from u_moveplan where id = @id", new { id });
         }
 
         /// <summary>The notice's style rows, each with its style as style_id.</summary>

@@ -62,6 +62,7 @@ namespace Backend.Tests
             Assert.Contains("调拨单:" + Scalar<string>("select code from u_move"), result.MessageInfo);
             Assert.Equal("2|3|1|1", Scalar<string>("select (select count(*) from u_moveplansub) || '|' || znums || '|' || chk_sure || '|' || sure from u_moveplan"));
             Assert.Equal("2|3", Scalar<string>("select (select count(*) from u_movesub) || '|' || znums from u_move"));
+            Assert.Equal(1L, Scalar<long>("select count(*) from u_move m join u_moveplan p on p.id = m.order_id where m.date_biz = p.date_biz and m.run_date = p.date_biz"));
             Assert.Equal(1L, Count("u_retail"));
         }
 
@@ -79,6 +80,7 @@ namespace Backend.Tests
         {
             Assert.Contains("跨区调拨单:", Sale("A1", "S03", Paid).MessageInfo);
             Assert.Equal("1|1|2", Scalar<string>("select (select count(*) from u_moveplan) || '|' || count(*) || '|' || (select count(*) from u_msellsub) from u_msell"));
+            Assert.Equal(1L, Scalar<long>("select count(*) from u_msell m join u_moveplan p on p.id = m.order_id where m.date_biz = p.date_biz and m.run_date = p.date_biz"));
             Sql("insert into sys_param values ('P1001022', '仅调拨单')");
             Data(Sale("A2", "S03", new object[] { new { skfs = "现金", sums = 250 } }));
             Assert.Equal("1|2|4|3", Scalar<string>("select (select count(*) from u_moveplan) || '|' || count(*) || '|' || (select count(*) from u_msellsub) || '|' || max(znums) from u_msell"));
