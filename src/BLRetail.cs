@@ -450,10 +450,11 @@ namespace CALDEREN.TalraRix.BusinessLogic {
             // Each order detail row becomes one style row with a fresh id. That id is reused below
             // as retail_id in the detail rows and as the row id in AddRetailStyle, so both tables
             // point at the same key.
-            var retails = en_order_child.OrderBy(t1 => t1.GetString("styleid")).Select(t1 => new {
+            var retails = en_order_child.OrderBy(t1 => t1.GetString("style_id")).Select(t1 => new {
                 id = self.NewId,
                 states = t1.GetInt32("states"),
                 boxid = t1.GetValue("boxid"),
+                sub_id = t1.GetValue("id"),
                 style_id = t1.GetString("style_id"),
                 sale_id = en_Retail.id,
                 nums = t1.GetInt32("nums"),
@@ -464,12 +465,11 @@ namespace CALDEREN.TalraRix.BusinessLogic {
                 discount = t1.GetValue("discount"),
                 comment = t1.GetValue("comment"),
             }).ToList();
-            // This join pairs each style row with every order detail row that has the same boxid.
-            // One order detail row can therefore produce several retail detail rows if its boxid
-            // matches several style rows. retail_id ties each detail row to the style row it came
-            // from.
+            // This join pairs each style row with the order detail row it was made from, by the
+            // line's id, so each order detail row gives one retail detail row. retail_id ties each
+            // detail row to the style row it came from.
             var retails_sub = (from j in retails
-                               join i in en_order_child on j.boxid equals i.GetValue("boxid")
+                               join i in en_order_child on j.sub_id equals i.GetValue("id")
                                select new {
                                    id = self.NewId,
                                    code = j.states,
@@ -674,10 +674,11 @@ namespace CALDEREN.TalraRix.BusinessLogic {
                 #endregion
                 #region 商品子表
                 DbArray en_order_child = dao.GetOrderSub(db, id);
-                var moves = en_order_child.OrderBy(t1 => t1.GetString("styleid")).Select(t1 => new {
+                var moves = en_order_child.OrderBy(t1 => t1.GetString("style_id")).Select(t1 => new {
                     id = self.NewId,
                     states = t1.GetInt32("states"),
                     boxid = t1.GetValue("boxid"),
+                    sub_id = t1.GetValue("id"),
                     style_id = t1.GetString("style_id"),
                     move_id = data.id,
                     nums = t1.GetInt32("nums"),
@@ -689,7 +690,7 @@ namespace CALDEREN.TalraRix.BusinessLogic {
                     comment = t1.GetValue("comment"),
                 }).ToList();
                 var moves_sub = (from j in moves
-                                 join i in en_order_child on j.boxid equals i.GetValue("boxid")
+                                 join i in en_order_child on j.sub_id equals i.GetValue("id")
                                  select new {
                                      id = self.NewId,
                                      code = j.states,
@@ -827,10 +828,11 @@ namespace CALDEREN.TalraRix.BusinessLogic {
                 #region 商品子表
                 // Notice rows are built from the order lines in the same way as for a transfer.
                 DbArray en_moveplan_child = dao.GetOrderSub(db, id);
-                var moves = en_moveplan_child.OrderBy(t1 => t1.GetString("styleid")).Select(t1 => new {
+                var moves = en_moveplan_child.OrderBy(t1 => t1.GetString("style_id")).Select(t1 => new {
                     id = self.NewId,
                     states = t1.GetInt32("states"),
                     boxid = t1.GetValue("boxid"),
+                    sub_id = t1.GetValue("id"),
                     style_id = t1.GetString("style_id"),
                     moveplan_id = moveplan_data.id,
                     nums = t1.GetInt32("nums"),
@@ -842,7 +844,7 @@ namespace CALDEREN.TalraRix.BusinessLogic {
                     comment = t1.GetValue("comment")
                 }).ToList();
                 var moves_sub = (from j in moves
-                                 join i in en_moveplan_child on j.boxid equals i.GetValue("boxid")
+                                 join i in en_moveplan_child on j.sub_id equals i.GetValue("id")
                                  select new {
                                      id = self.NewId,
                                      code = j.states,
@@ -1071,10 +1073,11 @@ namespace CALDEREN.TalraRix.BusinessLogic {
                 // Cross-region rows are built from the order lines in the same way as for an
                 // ordinary transfer.
                 DbArray en_msell_child = dao.GetOrderSub(db, id);
-                var moves = en_msell_child.OrderBy(t1 => t1.GetString("styleid")).Select(t1 => new {
+                var moves = en_msell_child.OrderBy(t1 => t1.GetString("style_id")).Select(t1 => new {
                     id = self.NewId,
                     states = t1.GetInt32("states"),
                     boxid = t1.GetValue("boxid"),
+                    sub_id = t1.GetValue("id"),
                     style_id = t1.GetString("style_id"),
                     msell_id = data.id,
                     nums = t1.GetInt32("nums"),
@@ -1086,7 +1089,7 @@ namespace CALDEREN.TalraRix.BusinessLogic {
                     comment = t1.GetValue("comment")
                 }).ToList();
                 var moves_sub = (from j in moves
-                                 join i in en_msell_child on j.boxid equals i.GetValue("boxid")
+                                 join i in en_msell_child on j.sub_id equals i.GetValue("id")
                                  select new {
                                      id = self.NewId,
                                      code = j.states,
@@ -1221,10 +1224,11 @@ namespace CALDEREN.TalraRix.BusinessLogic {
                 #region 商品子表
                 // Notice rows are built from the order lines, as in the same-merchant notice path.
                 DbArray en_moveplan_child = dao.GetOrderSub(db, id);
-                var moves = en_moveplan_child.OrderBy(t1 => t1.GetString("styleid")).Select(t1 => new {
+                var moves = en_moveplan_child.OrderBy(t1 => t1.GetString("style_id")).Select(t1 => new {
                     id = self.NewId,
                     states = t1.GetInt32("states"),
                     boxid = t1.GetValue("boxid"),
+                    sub_id = t1.GetValue("id"),
                     style_id = t1.GetString("style_id"),
                     moveplan_id = moveplan_data.id,
                     nums = t1.GetInt32("nums"),
@@ -1236,7 +1240,7 @@ namespace CALDEREN.TalraRix.BusinessLogic {
                     comment = t1.GetValue("comment")
                 }).ToList();
                 var moves_sub = (from j in moves
-                                 join i in en_moveplan_child on j.boxid equals i.GetValue("boxid")
+                                 join i in en_moveplan_child on j.sub_id equals i.GetValue("id")
                                  select new {
                                      id = self.NewId,
                                      code = j.states,

@@ -450,8 +450,8 @@ namespace CALDEREN.TalraRix.BusinessLogic
         }
 
         /// <summary>
-        /// Builds only a delivery note directly from the order. Its id is the order's id, so the
-        /// note and the order share one id.
+        /// Builds only a delivery note directly from the order, under a new id that its bill
+        /// number is issued against.
         /// </summary>
         private CloudDataEntity OrderTosell(DbBase db, string id, string setmerchant_id, string merchant_id)
         {
@@ -466,9 +466,8 @@ namespace CALDEREN.TalraRix.BusinessLogic
 
             #region 采购发货信息
 
-            var sell_id = quota.GetString("id");
-            // The bill number is issued against quota_id, and that id is not used anywhere else in
-            // this method.
+            var sell_id = quota_id;
+            // The bill number is issued against quota_id, the delivery note's own id.
             var Bill = daBill.GetID(db, EnumFormType.调拨发货, base.self.UserId, quota_id);
 
             da.AddSell(db, new

@@ -84,7 +84,7 @@ namespace CALDEREN.TalraRix.BusinessLogic
                     return cloudEntity;
                 }
                 //券总表
-                DbObject dbTick = daT.Get_vip_ticket(db, new { id = dbTickType.GetString("id") });
+                DbObject dbTick = daT.Get_vip_ticket(db, new { ticket_type = dbTickType.GetString("id") });
                 // The new id is used only if no master bill exists; otherwise it is replaced by
                 // the existing bill's id.
                 string ticket_id = self.NewId;

@@ -157,10 +157,10 @@ namespace CALDEREN.TalraRix.BusinessLogic
                 //更新汇总
                 blrefresh.RefreshOrderFooter(db, id);
 
-                // The shipping warehouse's merchant is passed as setmerchant_id and the ordering
-                // store's merchant as merchant_id, so this argument order decides which merchant
-                // lands in which column of u_indent.
-                var _result_indent = OrderToIndent(db, id, dtype, merchantId, merchantIdSetDepot);
+                // The ordering store's merchant is passed as setmerchant_id and the shipping
+                // warehouse's merchant as merchant_id, matching setdepot_id and depot_id of the
+                // order, so each merchant lands beside its depot in u_indent.
+                var _result_indent = OrderToIndent(db, id, dtype, merchantIdSetDepot, merchantId);
                 if (_result_indent.Success)
                 {
                     _result = new VelretecCloudDataEntity(true, "订货单生成成功!", 1);
@@ -228,12 +228,13 @@ namespace CALDEREN.TalraRix.BusinessLogic
             var objorderSub = daIndent.GetOrderSub(db, id);
             // This gives one style row per order line, each with its own new id, carrying the
             // line's quantity and prices.
-            var listStyleModel = (from t1 in objorderSub.OrderBy(t1 => t1.GetString("styleid"))
+            var listStyleModel = (from t1 in objorderSub.OrderBy(t1 => t1.GetString("style_id"))
                                   select new
                                   {
                                       id = self.NewId,
                                       states = t1.GetInt32("states"),
                                       boxid = t1.GetValue("boxid"),
+                                      sub_id = t1.GetValue("id"),
                                       style_id = t1.GetString("style_id"),
                                       code = data.id,
                                       nums = t1.GetInt32("nums"),
@@ -247,7 +248,7 @@ namespace CALDEREN.TalraRix.BusinessLogic
 
             //生成订货单明细
             foreach (var r in from t1 in listStyleModel
-                              join t2 in objorderSub on new { boxid = t1.boxid } equals new { boxid = t2.GetValue("boxid") }
+                              join t2 in objorderSub on new { sub_id = t1.sub_id } equals new { sub_id = t2.GetValue("id") }
                               select new
                               {
                                   id = self.NewId,

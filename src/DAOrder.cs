@@ -5,7 +5,7 @@ namespace CALDEREN.TalraRix.DataAccess
     /// <summary>
     /// The order (u_order) and its lines (u_ordersub) that the sale, purchase order and delivery
     /// note jobs write first. Lines point at their order by order_id, or by boxid for a purchase
-    /// order; read back, each line carries its own id as boxid and its SKU's style as style_id.
+    /// order; read back, each line carries its SKU's style as style_id.
     /// </summary>
     public abstract class DAOrder
     {
@@ -39,7 +39,7 @@ namespace CALDEREN.TalraRix.DataAccess
 
         public DbArray GetOrderSub(DbBase db, string id)
         {
-            return db.Query("select s.id, s.id as boxid, s.states, s.clothing_id, c.style_id, s.nums, s.j_cost, s.j_price, s.x_price, s.discount, s.s_price, "
+            return db.Query("select s.id, s.boxid, s.states, s.clothing_id, c.style_id, s.nums, s.j_cost, s.j_price, s.x_price, s.discount, s.s_price, "
                 + "s.fcalcprice, s.fssums, s.price, s.amount, s.emp_id, s.comment, s.cr_name, s.cr_date "
                 + "from u_ordersub s join clothing c on c.id = s.clothing_id where s.order_id = @id or s.boxid = @id order by s.rowid", new { id });
         }

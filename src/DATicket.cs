@@ -23,10 +23,10 @@ namespace CALDEREN.TalraRix.DataAccess
             return db.QueryOne("select * from vip_ticktype order by id");
         }
 
-        /// <summary>The master bill of the voucher type named by id.</summary>
+        /// <summary>The master bill of the voucher type (ticket_type).</summary>
         public DbObject Get_vip_ticket(DbBase db, object obj)
         {
-            return db.QueryOne("select * from vip_ticket where ticket_type = @id", obj);
+            return db.QueryOne("select * from vip_ticket where ticket_type = @ticket_type", obj);
         }
 
         public int add_vip_ticket(DbBase db, object entity)

@@ -2,11 +2,11 @@ namespace Backend.Tests
 {
     public class IndentTests : ApiTest
     {
-        private static Cloud.Public.Entity.CloudDataEntity Indent(string retail, int dtype, string clothingid = "c2")
+        private static Cloud.Public.Entity.CloudDataEntity Indent(string retail, int dtype, string clothingid = "c2", string depotid = "S01")
         {
             return Call("velretec.retail.add.indent", new
             {
-                retail, dtype, setdepotid = "W01", depotid = "S01", setdate = DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss"),
+                retail, dtype, setdepotid = "W01", depotid, setdate = DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss"),
                 retailSubModel = new[] {
                     new { clothingid = "c1", nums = 3, xprice = 100, sprice = 90, jprice = 50, discount = 0.9 },
                     new { clothingid, nums = 2, xprice = 80, sprice = 80, jprice = 40, discount = 1.0 } }
@@ -21,6 +21,8 @@ namespace Backend.Tests
             Assert.Equal("2|2|5|430|460|1|1|m1", Scalar<string>("select (select count(*) from u_indentsub where code = i.id) || '|' || (select count(*) from u_indentstyle where indent_id = i.id) "
                 + "|| '|' || znums || '|' || spsums || '|' || xpsums || '|' || chksure || '|' || sure || '|' || merchant_id from u_indent i where code = @bill", new { bill }));
             Assert.StartsWith("2005", (string)Data(Indent("P2", 4)));
+            bill = (string)Data(Indent("P3", 1, "c2", "S03"));
+            Assert.Equal("d3|m2|w1|m1", Scalar<string>("select setdepot_id || '|' || setmerchant_id || '|' || depot_id || '|' || merchant_id from u_indent where code = @bill", new { bill }));
         }
 
         [Fact]
