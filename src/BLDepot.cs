@@ -23,12 +23,11 @@ namespace CALDEREN.TalraRix.BusinessLogic
                 pageRst.PageIndex = self.GetDbObject.GetInt32("PageIndex");
                 if (self.GetDbObject.GetValue("PageSize") != null && !string.IsNullOrEmpty(self.GetDbObject.GetValue("PageSize").ToString()))
                 {
-                    // Holds the page size despite its name; absent or blank PageSize keeps the
-                    // DbPageTable default.
-                    var _pageIndex = self.GetDbObject.GetInt32("PageSize");
-                    self.CheckIntParams("每页条数", _pageIndex, true);
+                    // An absent or blank PageSize keeps the DbPageTable default.
+                    var pageSize = self.GetDbObject.GetInt32("PageSize");
+                    self.CheckIntParams("每页条数", pageSize, true);
                     // Non-positive sizes fall back to the default page size.
-                    if (_pageIndex > 0) { pageRst.PageSize = _pageIndex; }
+                    if (pageSize > 0) { pageRst.PageSize = pageSize; }
                 }
                 var _rst = da.query(db, pageRst, self.GetDbObject);
                 // The count passed here is the query's total record count, so callers can compute

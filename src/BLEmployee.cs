@@ -27,12 +27,11 @@ namespace CALDEREN.TalraRix.BusinessLogic
                 pageRst.PageIndex = self.GetDbObject.GetInt32("PageIndex");
                 if (self.GetDbObject.GetValue("PageSize") != null && !string.IsNullOrEmpty(self.GetDbObject.GetValue("PageSize").ToString()))
                 {
-                    // Despite its name this holds the page size. A blank or absent PageSize keeps
-                    // the DbPageTable default.
-                    var _pageIndex = self.GetDbObject.GetInt32("PageSize");
-                    self.CheckIntParams("每页条数", _pageIndex, true);
+                    // A blank or absent PageSize keeps the DbPageTable default.
+                    var pageSize = self.GetDbObject.GetInt32("PageSize");
+                    self.CheckIntParams("每页条数", pageSize, true);
                     // Zero or negative sizes are ignored, leaving the default page size in place.
-                    if (_pageIndex > 0) { pageRst.PageSize = _pageIndex; }
+                    if (pageSize > 0) { pageRst.PageSize = pageSize; }
                 }
                 var _rst = da.query(db, pageRst,self.GetDbObject);
                 // RecordCount carries the total from the paged query, not the number of rows in
