@@ -306,25 +306,25 @@ namespace CALDEREN.TalraRix.BusinessLogic {
                 // Only depot is trimmed before the comparison. setdepot is compared exactly as
                 // read, so it must match depot's stored form for the order to count as same-store.
                 if (!depot.Trim().Equals(setdepot)) {
-                    int boarMoveplan = 1;
+                    int withMoveplan = 1;
                     // Only the exact value "仅调拨单" selects the single-document path. A missing
                     // parameter or any other value builds a transfer notice plus a transfer
                     // document.
                     if (!string.IsNullOrEmpty(self.SystemParams.GetString("P1001022")) && self.SystemParams.GetString("P1001022") == "仅调拨单") {
-                        boarMoveplan = 0;
+                        withMoveplan = 0;
                     }
                     // Stores under different merchant_id values get a cross-region transfer (role
                     // 2). Stores under the same merchant get an ordinary transfer (role 1).
                     if (!en_dpt.GetString("merchant_id").Equals(en_setdpt.GetString("merchant_id"))) {
                         role = 2;//生成跨区调拨
-                        if (boarMoveplan == 1) {
+                        if (withMoveplan == 1) {
                             en_order = this.OrderToMovePlanAndMSell(db, id, en_dpt, en_setdpt);
                         } else {
                             en_order = this.OrderToMSell(db, id, en_dpt, en_setdpt);
                         }
                     } else {
                         role = 1;//生成调拨
-                        if (boarMoveplan == 1) {
+                        if (withMoveplan == 1) {
                             en_order = this.OrderToMovePlanAndMove(db, id, en_dpt, en_setdpt);
                         } else {
                             en_order = this.OrderToMove(db, id, en_dpt, en_setdpt);
@@ -335,7 +335,7 @@ namespace CALDEREN.TalraRix.BusinessLogic {
                     movebill = en_order.MessageInfo;
                     if (!en_order.Success) {
                         db.Rollback();
-                        if (boarMoveplan == 1) {
+                        if (withMoveplan == 1) {
                             // The failure message names the transfer kind and whether a notice was
                             // also attempted.
                             cde = new VelretecCloudDataEntity(false, (role == 1 ? "调拨" : "跨区调拨") + "通知单和调拨单生成失败," + movebill); return cde;
@@ -348,7 +348,7 @@ namespace CALDEREN.TalraRix.BusinessLogic {
                     // instead of a retail code.
                     if (!string.IsNullOrEmpty(self.GetDbObject.GetString("NoRetailCheck"))) {
                         db.Commit();
-                        if (boarMoveplan == 1) {
+                        if (withMoveplan == 1) {
                             cde = new VelretecCloudDataEntity(true, (role == 1 ? "调拨" : "跨区调拨") + "通知单和调拨单生成成功!");
                         } else {
                             cde = new VelretecCloudDataEntity(true, (role == 1 ? "调拨" : "跨区调拨") + "单生成成功!");
