@@ -183,15 +183,15 @@ namespace CALDEREN.TalraRix.BusinessLogic
                 blRefresh.RefreshOrderFooter(db, orderId);
 
                 //创建配货单及发货单
-                int oreder_sell = 1;//1-正常流程
+                int order_sell = 1;//1-正常流程
                 // Only the exact text "仅待捡货发货单" in P1001021 skips the allocation note. An empty,
                 // missing or different value takes the normal allocation-plus-delivery path.
                 if (!string.IsNullOrEmpty(self.SystemParams.GetString("P1001021"))
                     && self.SystemParams.GetString("P1001021") == "仅待捡货发货单")
                 {
-                    oreder_sell = 0;
+                    order_sell = 0;
                 }
-                if (oreder_sell == 1)
+                if (order_sell == 1)
                 {
                     var SaveResult = OrderToQuotaSell(db, orderId, setdepot_m_id, depot_m_id);
                     if (SaveResult.Success == true)
@@ -461,33 +461,32 @@ namespace CALDEREN.TalraRix.BusinessLogic
             Cloud.Public.DataAccess.system.DASystemFormBill daBill = new Cloud.Public.DataAccess.system.DASystemFormBill();
 
             //订单
-            var quota_id = base.self.NewId;
-            DbObject quota = da.GetOrder(db, id);
+            var sell_id = base.self.NewId;
+            DbObject order = da.GetOrder(db, id);
 
             #region 采购发货信息
 
-            var sell_id = quota_id;
-            // The bill number is issued against quota_id, the delivery note's own id.
-            var Bill = daBill.GetID(db, EnumFormType.调拨发货, base.self.UserId, quota_id);
+            // The bill number is issued against sell_id, the delivery note's own id.
+            var Bill = daBill.GetID(db, EnumFormType.调拨发货, base.self.UserId, sell_id);
 
             da.AddSell(db, new
             {
                 id = sell_id,
-                states = quota.GetValue("states"),
+                states = order.GetValue("states"),
                 code = Bill,
-                bill = quota.GetValue("bill"),
+                bill = order.GetValue("bill"),
                 rel_id = id,
-                rel_code = quota.GetValue("cz_code"),
+                rel_code = order.GetValue("cz_code"),
                 cz_type = "调拨发货",
                 cz_pattern = "线上订单",
                 order_type = enum_u_sell_d_type.线上订单,
                 setmerchant_id = setmerchant_id,
-                setdepot_id = quota.GetString("setdepot_id"),
-                depot_id = quota.GetString("depot_id"),
+                setdepot_id = order.GetString("setdepot_id"),
+                depot_id = order.GetString("depot_id"),
                 merchant_id = merchant_id,
-                set_date = quota.GetValue("set_date"),
+                set_date = order.GetValue("set_date"),
                 get_date = base.self.GetDate,
-                comment = quota.GetValue("comment"),
+                comment = order.GetValue("comment"),
                 chk_sure = 0,
                 down_flag = 0,
                 is_sure = 0,
@@ -503,13 +502,13 @@ namespace CALDEREN.TalraRix.BusinessLogic
             });
 
             //调拨明细
-            var Quotastyles = da.Getstyle(db, id);
-            DbObject dicQuotaStyleId = new DbObject();
+            var Styles = da.Getstyle(db, id);
+            DbObject dicStyleId = new DbObject();
             int sellnNumber = 1;
-            foreach (var style in Quotastyles)
+            foreach (var style in Styles)
             {
                 var style_id = base.self.NewId;
-                dicQuotaStyleId.Set(style.GetString("style_id"), style_id);
+                dicStyleId.Set(style.GetString("style_id"), style_id);
 
                 da.AddSellStyle(db, new
                 {
@@ -535,7 +534,7 @@ namespace CALDEREN.TalraRix.BusinessLogic
                 {
                     id = sub_id,
                     main_id = sell_id,
-                    styleorsku_id = dicQuotaStyleId.GetValue(subItem.GetString("style_id")),
+                    styleorsku_id = dicStyleId.GetValue(subItem.GetString("style_id")),
                     clothing_id = subItem.GetValue("clothing_id"),
                     nums = subItem.GetInt32("nums"),
                     j_cost = subItem.GetDecimal("j_cost"),
