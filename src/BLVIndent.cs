@@ -91,11 +91,11 @@ namespace CALDEREN.TalraRix.BusinessLogic
                 DAHelp.CheckContainsPram(retailSubModel, new[] { "clothingid", "nums", "xprice", "sprice", "jprice", "discount" });
 
                 //检查款式列表
-                foreach (var retailMode in retailSubModel)
+                foreach (var retailModel in retailSubModel)
                 {
-                    if (!daIndent.ExistsSku(db, new { clothingid = retailMode.GetValue("clothingid") }))
+                    if (!daIndent.ExistsSku(db, new { clothingid = retailModel.GetValue("clothingid") }))
                     {
-                        _result.MessageInfo = retailMode.GetValue("clothingid") + ":此商品不存在!";
+                        _result.MessageInfo = retailModel.GetValue("clothingid") + ":此商品不存在!";
                         return _result;
                     }
                 }
@@ -138,18 +138,18 @@ namespace CALDEREN.TalraRix.BusinessLogic
                 daIndent.delOrderSub(db, id);
 
                 //生成订单明细
-                foreach (var retailMode in retailSubModel)
+                foreach (var retailModel in retailSubModel)
                 {
                     var formOrderSub =
                         new { id = self.NewId, states = 0, boxid = id,
-                              clothing_id = retailMode.GetValue("clothingid"), nums = retailMode.GetValue("nums"), j_price = retailMode.GetValue("jprice"), x_price = retailMode.GetValue("xprice"),
-                              discount = retailMode.GetValue("discount"), s_price = retailMode.GetValue("sprice"), isct = 0, comment = retailMode.GetValue("comment"), cr_name = self.UserName, cr_date = self.GetDate };
+                              clothing_id = retailModel.GetValue("clothingid"), nums = retailModel.GetValue("nums"), j_price = retailModel.GetValue("jprice"), x_price = retailModel.GetValue("xprice"),
+                              discount = retailModel.GetValue("discount"), s_price = retailModel.GetValue("sprice"), isct = 0, comment = retailModel.GetValue("comment"), cr_name = self.UserName, cr_date = self.GetDate };
                     // If any line fails to insert, everything is rolled back and nothing is
                     // returned to the caller except the failed SKU.
                     if (daIndent.insertOrderSub(db, formOrderSub) <= 0)
                     {
                         db.Rollback();
-                        _result.MessageInfo = "订单明细SKU：" + retailMode.GetValue("clothingid") + "记录失败!";
+                        _result.MessageInfo = "订单明细SKU：" + retailModel.GetValue("clothingid") + "记录失败!";
                         return _result;
                     }
                 }

@@ -101,14 +101,14 @@ namespace CALDEREN.TalraRix.BusinessLogic
    
                 // The store is resolved from the whole request object, not from depotid alone. The
                 // stored depotid is the looked-up id, not the raw input.
-                DbObject depostInfo = dADepot.getDepotInfo(db, self.GetDbObject);
-                if (depostInfo == null || depostInfo.Count == 0)
+                DbObject depotInfo = dADepot.getDepotInfo(db, self.GetDbObject);
+                if (depotInfo == null || depotInfo.Count == 0)
                 {
                     result.MessageInfo = "店铺档案不存在,请核查!";
                     return result;
                 }
 
-                if (string.IsNullOrEmpty(depostInfo.GetString("id")))
+                if (string.IsNullOrEmpty(depotInfo.GetString("id")))
                 {
                     result.MessageInfo = "店铺档案不存在,请核查!";
                     return result;
@@ -170,7 +170,7 @@ namespace CALDEREN.TalraRix.BusinessLogic
                 string id = self.NewId;
                 string cust_vipcardid = self.NewId;
 
-                string depotid = depostInfo.GetString("id");
+                string depotid = depotInfo.GetString("id");
 
 
                 string employeeid = employee.GetString("id");
@@ -311,20 +311,20 @@ namespace CALDEREN.TalraRix.BusinessLogic
 
                 string depotid = "";
 
-                DbObject depostInfo = dADepot.getDepotInfo(db, self.GetDbObject);
-                if (depostInfo == null || depostInfo.Count == 0)
+                DbObject depotInfo = dADepot.getDepotInfo(db, self.GetDbObject);
+                if (depotInfo == null || depotInfo.Count == 0)
                 {
                     result.MessageInfo = "店铺档案不存在,请核查!";
                     return result;
                 }
 
-                if (string.IsNullOrEmpty(depostInfo.GetString("id")))
+                if (string.IsNullOrEmpty(depotInfo.GetString("id")))
                 {
                     result.MessageInfo = "店铺档案不存在,请核查!";
                     return result;
                 }
 
-                depotid = depostInfo.GetString("id");
+                depotid = depotInfo.GetString("id");
 
                 if (string.IsNullOrWhiteSpace(depotid))
                 {
@@ -1042,20 +1042,20 @@ namespace CALDEREN.TalraRix.BusinessLogic
 
                 string depotid = "";
 
-                DbObject depostInfo = dADepot.getDepotInfo(db, self.GetDbObject);
-                if (depostInfo == null || depostInfo.Count == 0)
+                DbObject depotInfo = dADepot.getDepotInfo(db, self.GetDbObject);
+                if (depotInfo == null || depotInfo.Count == 0)
                 {
                     result.MessageInfo = "店铺档案不存在,请核查!";
                     return result;
                 }
 
-                if (string.IsNullOrEmpty(depostInfo.GetString("id")))
+                if (string.IsNullOrEmpty(depotInfo.GetString("id")))
                 {
                     result.MessageInfo = "店铺档案不存在,请核查!";
                     return result;
                 }
 
-                depotid = depostInfo.GetString("id");
+                depotid = depotInfo.GetString("id");
 
                 if (string.IsNullOrWhiteSpace(depotid))
                 {
